@@ -110,7 +110,7 @@ namespace ExprParser
                 if (ocount == Positive.Count + Negative.Count)
                 {
                     // Every term is a literal, so the whole sum folds to one constant. Example:
-                    // 5-2+1 gives 3.
+                    // 5-2+1 gives 4.
                     var res = new OptNLiteralExpr();
                     foreach (var pr in Positive)
                         res.res += pr.res;
@@ -140,6 +140,7 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc()
         {
+            foreach (var step in Positive.Concat(Negative).SelectMany(a => a.GetCalc())) yield return step;
             yield return () => Calc();
         }
 

@@ -130,6 +130,7 @@ namespace ExprParser
         
         public override IEnumerable<Action> GetCalc()
         {
+            foreach (var step in Positive.SelectMany(a => a.GetCalc())) yield return step;
             yield return () => Calc();
         }
         

@@ -55,7 +55,7 @@ namespace ExprParser
 
                 if (double.IsNaN(nres) || bl || double.IsInfinity(nres)) throw new CannotConvertToIntException(this, nres);
                 // The count is rounded the same way as in OptSOMltExpr: 2.5 gives 3 repeats.
-                System.Numerics.BigInteger n = new System.Numerics.BigInteger(nres + 0.5);
+                System.Numerics.BigInteger n = new System.Numerics.BigInteger(Math.Floor(nres + 0.5));
                 if (n < 0) throw new CanNotMltNegStringException(this, n);
 
                 // The length is checked before allocating, so the capacity always fits in an int.
@@ -212,7 +212,7 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc()
             => Positive.SelectMany(a => a.GetCalc())
-            .Concat(Negative.SelectMany(a => a.GetCalc()));
+            .Concat(Negative.SelectMany(a => a.GetCalc())).Append(Calc);
 
         public override void Save(BinaryWriter bw)
         {

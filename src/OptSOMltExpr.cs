@@ -29,11 +29,11 @@ namespace ExprParser
             {
                 if (tt is string)
                     throw new CannotMltALotStringsException(this, Base, tt);
-                // The count is rounded by adding 0.5 and letting BigInteger truncate, so 2.4
-                // repeats twice and 2.5 three times.
+                // The count is rounded half up, by adding 0.5 and taking the floor, so 2.4
+                // repeats twice, 2.5 three times and -1 stays -1.
                 double dres = (double)tt;
                 if (double.IsNaN(dres) || bl || double.IsInfinity(dres)) throw new CannotConvertToIntException(this, dres);
-                System.Numerics.BigInteger n = new System.Numerics.BigInteger(dres + 0.5);
+                System.Numerics.BigInteger n = new System.Numerics.BigInteger(Math.Floor(dres + 0.5));
                 if (n < 0) throw new CanNotMltNegStringException(this, n);
 
                 // The total length is checked in BigInteger before it is cast to int, so an
@@ -137,7 +137,7 @@ namespace ExprParser
             return this;
         }
 
-        public override IEnumerable<Action> GetCalc() => new List<IOptExpr> { this.Base, Positive }.SelectMany(a => a.GetCalc());
+        public override IEnumerable<Action> GetCalc() => new List<IOptExpr> { this.Base, Positive }.SelectMany(a => a.GetCalc()).Append(Calc);
 
         public override void Save(BinaryWriter bw)
         {

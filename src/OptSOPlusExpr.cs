@@ -46,26 +46,26 @@ namespace ExprParser
 
         public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no)
         {
-            var resolver = new VarNameResolver(nn, ns, no);
-            return Positive.SelectMany(resolver.ResolveVarNames);
+            var resolver = new VarNameCollector(nn, ns, no);
+            return Positive.SelectMany(resolver.CollectVarNames);
         }
 
         public override IOptExpr FixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
         {
-            var fixer = new VarFixer(sn, ss, so, nn, ns, no);
-            return this.TransformAllSubExprs(fixer.FixExpr);
+            var fixer = new VarFixer2(sn, ss, so, nn, ns, no);
+            return this.TransformAllSubExprs(fixer.FixVarExpr);
         }
 
         public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
-            var unfixer = new VarUnfixer(nn, ns, no);
-            return this.TransformAllSubExprs(unfixer.UnfixExpr);
+            var unfixer = new VarUnfixer2(nn, ns, no);
+            return this.TransformAllSubExprs(unfixer.UnFixVarExpr);
         }
 
         public override IOptExpr FinalFixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
         {
-            var fixer = new FinalVarFixer(sn, ss, so, nn, ns, no);
-            return this.TransformAllSubExprs(fixer.FinalFixExpr);
+            var fixer = new VarFinalFixer(sn, ss, so, nn, ns, no);
+            return this.TransformAllSubExprs(fixer.FinalFixVarExpr);
         }
 
         /// <summary>
