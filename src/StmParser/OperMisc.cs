@@ -7,8 +7,6 @@ using System.IO;
 using StmParser.MiscData;
 using NValue;
 using ExprParser;
-using KVP;
-using ChanceVar;
 
 using NN = System.Numerics.BigInteger;
 
@@ -452,7 +450,7 @@ namespace StmParser
 			SecondExpr.Optimize(nvn, svn);
 
 			if ((FirstExpr.GetMain() is IOptLiteralExpr le1) && (SecondExpr.GetMain() is IOptLiteralExpr le2))
-				return new OperJump(comp_obj(le1.GetRes(), le2.GetRes()) ? CalledBlock1 : CalledBlock2).Optimize(nvn, svn);
+				return new OperJump(comp_obj(le1.GetRes(), le2.GetRes()) ? CalledBlock1 : CalledBlock2) { bl = bl, scr = scr }.Optimize(nvn, svn);
 			else
 			{
 				CalledBlock1 = CalledBlock1.Optimize(bl, nvn, svn);
@@ -714,7 +712,7 @@ namespace StmParser
 			SecondExpr.Optimize(nvn, svn);
 
 			if ((FirstExpr.GetMain() is IOptLiteralExpr le1) && (SecondExpr.GetMain() is IOptLiteralExpr le2))
-				return new OperCall(comp_obj(le1.GetRes(), le2.GetRes()) ? CalledBlock1 : CalledBlock2).Optimize(nvn, svn);
+				return new OperCall(comp_obj(le1.GetRes(), le2.GetRes()) ? CalledBlock1 : CalledBlock2) { bl = bl, scr = scr }.Optimize(nvn, svn);
 			else
 			{
 				CalledBlock1 = CalledBlock1.Optimize(bl, nvn, svn);
