@@ -36,27 +36,22 @@ namespace ExprParser
         }
 
         /// <summary>
-        /// One list of terms keeps a single node: a-b+c has Positive a, c and Negative b.
+        /// One list of terms keeps a single node: a-b+c has Positive a, c and Negative b. Only a
+        /// sum may start with its inverse operator.
         /// </summary>
-        private Expr ParseSum()
+        private Expr ParseList(char kind, char inverse, Func<Expr> part)
         {
-            var res = new Expr { Kind = '+' };
-            var neg = Take('-');
+            var res = new Expr { Kind = kind };
+            var neg = kind == '+' && Take(inverse);
             do
-                (neg ? res.Negative : res.Positive).Add(ParseProduct());
-            while ((neg = Take('-')) || Take('+'));
+                (neg ? res.Negative : res.Positive).Add(part());
+            while ((neg = Take(inverse)) || Take(kind));
             return res.Positive.Count == 1 && res.Negative.Count == 0 ? res.Positive[0] : res;
         }
 
-        private Expr ParseProduct()
-        {
-            var res = new Expr { Kind = '*' };
-            var div = false;
-            do
-                (div ? res.Negative : res.Positive).Add(ParsePower());
-            while ((div = Take('/')) || Take('*'));
-            return res.Positive.Count == 1 && res.Negative.Count == 0 ? res.Positive[0] : res;
-        }
+        private Expr ParseSum() => ParseList('+', '-', ParseProduct);
+
+        private Expr ParseProduct() => ParseList('*', '/', ParsePower);
 
         private Expr ParsePower()
         {

@@ -50,9 +50,7 @@ namespace ExprParser
             NumNames = names.Where(nvn.Contains).ToArray();
             StrNames = names.Where(a => !nvn.Contains(a) && svn.Contains(a)).ToArray();
             ObjNames = names.Except(NumNames).Except(StrNames).ToArray();
-            NumValues = new double[NumNames.Length];
-            StrValues = new string[StrNames.Length];
-            ObjValues = new object[ObjNames.Length];
+            NewValues();
             main = main.FixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames).Optimize().Openup();
         }
 
@@ -89,11 +87,16 @@ namespace ExprParser
             res.NumNames = ReadNames(br);
             res.StrNames = ReadNames(br);
             res.ObjNames = ReadNames(br);
-            res.NumValues = new double[res.NumNames.Length];
-            res.StrValues = new string[res.StrNames.Length];
-            res.ObjValues = new object[res.ObjNames.Length];
+            res.NewValues();
             res.main = OptExprBase.Load(br, res.NumValues, res.StrValues, res.ObjValues);
             return res;
+        }
+
+        private void NewValues()
+        {
+            NumValues = new double[NumNames.Length];
+            StrValues = new string[StrNames.Length];
+            ObjValues = new object[ObjNames.Length];
         }
 
         private static string[] ReadNames(BinaryReader br) => Enumerable.Range(0, br.ReadInt32()).Select(i => br.ReadString()).ToArray();
