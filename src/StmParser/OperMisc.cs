@@ -35,7 +35,7 @@ namespace StmParser
 		public OperMousePos(StmBlock sb, string[] par)
 		{
 			if (par.Length < 3)
-				throw new InsufficientOperParamCount(scr, 3, par);
+				throw new InsufficientOperParamCount(sb.scr, 3, par);
 			X = new DInputNValue(par[1], sb);
 			Y = new DInputNValue(par[2], sb);
 		}
@@ -115,7 +115,7 @@ namespace StmParser
 		public OperGetKey(StmBlock sb, string[] par)
 		{
 			if (par.Length < 3)
-				throw new InsufficientOperParamCount(scr, 3, par);
+				throw new InsufficientOperParamCount(sb.scr, 3, par);
 			KeyCode = new DInputNValue(par[1], sb);
 			vname = par[2];
 		}
@@ -192,7 +192,7 @@ namespace StmParser
 		public OperGetKeyTrigger(StmBlock sb, string[] par)
 		{
 			if (par.Length < 3)
-				throw new InsufficientOperParamCount(scr, 3, par);
+				throw new InsufficientOperParamCount(sb.scr, 3, par);
 			KeyCode = new DInputNValue(par[1], sb);
 			vname = par[2];
 		}
@@ -254,7 +254,7 @@ namespace StmParser
 		public OperGetMousePos(StmBlock sb, string[] par)
 		{
 			if (par.Length < 3)
-				throw new InsufficientOperParamCount(scr, 3, par);
+				throw new InsufficientOperParamCount(sb.scr, 3, par);
 			X = par[1];
 			Y = par[2];
 		}
