@@ -23,14 +23,12 @@ namespace ExprParser
 
         public System.Collections.Generic.IEnumerable<string> CollectVarNames(OptNExprBase a)
         {
-            OptNExprBase a_ = a;
-            return a_.GetVarNames(NumNames, StrNames, ObjNames);
+            return a.GetVarNames(NumNames, StrNames, ObjNames);
         }
 
         public System.Collections.Generic.IEnumerable<string> CollectVarNamesAlt(OptNExprBase a)
         {
-            OptNExprBase a_ = a;
-            return a_.GetVarNames(NumNames, StrNames, ObjNames);
+            return a.GetVarNames(NumNames, StrNames, ObjNames);
         }
 
         protected internal NegVarNameCollector() => InitNegVarNames();
@@ -69,8 +67,7 @@ namespace ExprParser
 
         public IOptExpr FixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.FixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
+            return a.FixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
         }
 
         protected internal NegVarFixer() => InitNegFixData();
@@ -98,8 +95,7 @@ namespace ExprParser
 
         public IOptExpr UnFixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.UnFixVarExprs(NumNames, StrNames, ObjNames);
+            return a.UnFixVarExprs(NumNames, StrNames, ObjNames);
         }
 
         protected internal NegVarUnfixer() => InitNegUnFixData();
@@ -137,8 +133,7 @@ namespace ExprParser
 
         public IOptExpr FinalFixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.FinalFixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
+            return a.FinalFixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
         }
 
         protected internal NegVarFinalFixer() => InitNegFinalFixData();

@@ -66,13 +66,13 @@ namespace ExprParser
 
         public override IOptExpr FixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
         {
-            var fixer = new VarFixer2(sn, ss, so, nn, ns, no);
+            var fixer = new VarFixer(sn, ss, so, nn, ns, no);
             return this.TransformAllSubExprs(fixer.FixVarExpr);
         }
 
         public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
-            var unfixer = new VarUnfixer2(nn, ns, no);
+            var unfixer = new VarUnfixer(nn, ns, no);
             return this.TransformAllSubExprs(unfixer.UnFixVarExpr);
         }
 
@@ -174,62 +174,52 @@ namespace ExprParser
 
         protected internal bool IsStringResult(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d.GetRes() is string;
+            return a.GetRes() is string;
         }
 
         protected internal IOptExpr OptimizeSub(IOptExpr a)
         {
-            IOptExpr d = a;
-            return d.Optimize().Openup().Optimize();
+            return a.Optimize().Openup().Optimize();
         }
 
         protected internal bool IsSubStringExpr(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d is OptSExprBase;
+            return a is OptSExprBase;
         }
 
         protected internal bool IsNullLiteral(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d is OptNullLiteralExpr;
+            return a is OptNullLiteralExpr;
         }
 
         protected internal bool IsStringTerm(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d is OptSExprBase;
+            return a is OptSExprBase;
         }
 
         protected internal OptExprBase ToLiteralIfConstant(OptExprBase a)
         {
-            OptExprBase d = a;
-            return !(d is IOptLiteralExpr) ? d : new OptSLiteralExpr(ObjToStr(d.GetRes())) as OptExprBase;
+            return !(a is IOptLiteralExpr) ? a : new OptSLiteralExpr(ObjToStr(a.GetRes())) as OptExprBase;
         }
 
         protected internal bool IsNumericExpr(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d is OptNExprBase;
+            return a is OptNExprBase;
         }
 
         protected internal OptNExprBase AsNumericExpr(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d as OptNExprBase;
+            return a as OptNExprBase;
         }
 
         protected internal OptNExprBase AsNumericTerm(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d as OptNExprBase;
+            return a as OptNExprBase;
         }
 
         protected internal bool IsLiteralTerm(OptExprBase a)
         {
-            OptExprBase d = a;
-            return d is IOptLiteralExpr;
+            return a is IOptLiteralExpr;
         }
     }
 }

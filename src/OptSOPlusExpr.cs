@@ -52,13 +52,13 @@ namespace ExprParser
 
         public override IOptExpr FixVarExprs(double[] sn, string[] ss, object[] so, string[] nn, string[] ns, string[] no)
         {
-            var fixer = new VarFixer2(sn, ss, so, nn, ns, no);
+            var fixer = new VarFixer(sn, ss, so, nn, ns, no);
             return this.TransformAllSubExprs(fixer.FixVarExpr);
         }
 
         public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
-            var unfixer = new VarUnfixer2(nn, ns, no);
+            var unfixer = new VarUnfixer(nn, ns, no);
             return this.TransformAllSubExprs(unfixer.UnFixVarExpr);
         }
 
@@ -197,45 +197,38 @@ namespace ExprParser
 
         protected internal IOptExpr OpenupSub(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.Openup();
+            return a.Openup();
         }
 
         protected internal bool IsEmptyLiteral(OptExprBase a)
         {
-            OptExprBase a_ = a;
             var flatten = true;
-            return a_ is IOptLiteralExpr && flatten && ObjToStr(a_.GetRes()) == "";
+            return a is IOptLiteralExpr && flatten && ObjToStr(a.GetRes()) == "";
         }
 
         protected internal bool IsPlusSubExpr(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return (a_ is IOptPlusExpr) && (a_ is OptSExprBase);
+            return (a is IOptPlusExpr) && (a is OptSExprBase);
         }
 
         protected internal IOptExpr OptimizeSub(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.Optimize().Openup().Optimize();
+            return a.Optimize().Openup().Optimize();
         }
 
         protected internal bool IsLiteralExpr(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return a_ is IOptLiteralExpr;
+            return a is IOptLiteralExpr;
         }
 
         protected internal bool IsStringOrLiteral(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return (a_ is OptSExprBase) || (a_ is IOptLiteralExpr);
+            return (a is OptSExprBase) || (a is IOptLiteralExpr);
         }
 
         protected internal OptSExprBase ToStringSubExpr(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return !(a_ is OptSExprBase) ? new OptSLiteralExpr(ObjToStr(a_.GetRes())) : a_ as OptSExprBase;
+            return !(a is OptSExprBase) ? new OptSLiteralExpr(ObjToStr(a.GetRes())) : a as OptSExprBase;
         }
     }
 }

@@ -27,14 +27,12 @@ namespace ExprParser
         /// </summary>
         public System.Collections.Generic.IEnumerable<string> CollectNegVarNames(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return a_.GetVarNames(NumNames, StrNames, ObjNames);
+            return a.GetVarNames(NumNames, StrNames, ObjNames);
         }
 
         public System.Collections.Generic.IEnumerable<string> CollectVarNames(OptExprBase a)
         {
-            OptExprBase a_ = a;
-            return a_.GetVarNames(NumNames, StrNames, ObjNames);
+            return a.GetVarNames(NumNames, StrNames, ObjNames);
         }
 
         protected internal VarNameCollector() => InitVarNames();
@@ -44,7 +42,7 @@ namespace ExprParser
     /// Captures the values and names once, so that FixVarExprs can be applied to each part through
     /// TransformAllSubExprs.
     /// </summary>
-    public class VarFixer2
+    public class VarFixer
     {
         public double[] NumValues;
         public string[] StrValues;
@@ -60,7 +58,7 @@ namespace ExprParser
         /// <summary>
         /// The arrays are stored by reference, so later changes to them are seen by FixVarExpr.
         /// </summary>
-        public VarFixer2(double[] _sn, string[] _ss, object[] _so, string[] _nn, string[] _ns, string[] _no)
+        public VarFixer(double[] _sn, string[] _ss, object[] _so, string[] _nn, string[] _ns, string[] _no)
         {InitFixData();
             NumValues = _sn;
             StrValues = _ss;
@@ -72,17 +70,16 @@ namespace ExprParser
 
         public IOptExpr FixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.FixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
+            return a.FixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
         }
 
-        protected internal VarFixer2() => InitFixData();
+        protected internal VarFixer() => InitFixData();
     }
 
     /// <summary>
     /// Holds the name arrays for undoing variable fixing on each part.
     /// </summary>
-    public class VarUnfixer2
+    public class VarUnfixer
     {
         public string[] NumNames;
         public string[] StrNames;
@@ -92,7 +89,7 @@ namespace ExprParser
         {
         }
 
-        public VarUnfixer2(string[] _nn, string[] _ns, string[] _no)
+        public VarUnfixer(string[] _nn, string[] _ns, string[] _no)
         {InitUnFixData();
             NumNames = _nn;
             StrNames = _ns;
@@ -101,11 +98,10 @@ namespace ExprParser
 
         public IOptExpr UnFixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.UnFixVarExprs(NumNames, StrNames, ObjNames);
+            return a.UnFixVarExprs(NumNames, StrNames, ObjNames);
         }
 
-        protected internal VarUnfixer2() => InitUnFixData();
+        protected internal VarUnfixer() => InitUnFixData();
     }
 
     /// <summary>
@@ -140,8 +136,7 @@ namespace ExprParser
 
         public IOptExpr FinalFixVarExpr(IOptExpr a)
         {
-            IOptExpr a_ = a;
-            return a_.FinalFixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
+            return a.FinalFixVarExprs(NumValues, StrValues, ObjValues, NumNames, StrNames, ObjNames);
         }
 
         protected internal VarFinalFixer() => InitFinalFixData();
