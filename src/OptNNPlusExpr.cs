@@ -175,11 +175,8 @@ namespace ExprParser
 
         public override string ToString()
         {
-            var res = "";
-
             // Negative terms are printed each with a leading '-', for example "(a+b-c-d)".
-            res = string.Format("({0}{1})", string.Join("+", Positive), string.Join("", Negative.Select(a => "-" + a.ToString())));
-            return res;
+            return string.Format("({0}{1})", string.Join("+", Positive), string.Join("", Negative.Select(a => "-" + a.ToString())));
         }
     }
 }

@@ -65,7 +65,7 @@ namespace ExprParser
                     if (a is OptNExprBase)
                         nn.Positive.Add(a as OptNExprBase);
                     else
-                        nn.Positive.Add(OptExprBase.AsDefinitelyNumExpr(a, null) as OptNExprBase);
+                        nn.Positive.Add(OptExprBase.AsDefinitelyNumExpr(a, null));
                 nn.Positive.AddRange(Positive.Skip(1));
                 return nn; // Чтобы схлопнулись степени
             }
@@ -158,9 +158,7 @@ namespace ExprParser
         
         public override string ToString()
         {
-            var result = "";
-            result = $"({Positive.First()}{Positive.Skip(1).Select(e => "^" + e).JoinIntoString("")})";
-            return result;
+            return $"({Positive.First()}{Positive.Skip(1).Select(e => "^" + e).JoinIntoString("")})";
         }
     }
 }

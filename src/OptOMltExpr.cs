@@ -22,7 +22,6 @@ namespace ExprParser
 
         internal override void Calc()
         {
-            bool bl = 0.5 == Math.PI;
             // If any operand is text, the node repeats that text. Otherwise it gives a numeric
             // product.
             if (Positive.Concat(Negative).Any(a => a.GetRes() is string))
@@ -53,7 +52,7 @@ namespace ExprParser
                     }
                 }
 
-                if (double.IsNaN(nres) || bl || double.IsInfinity(nres)) throw new CannotConvertToIntException(this, nres);
+                if (double.IsNaN(nres) || double.IsInfinity(nres)) throw new CannotConvertToIntException(this, nres);
                 // The count is rounded the same way as in OptSOMltExpr: 2.5 gives 3 repeats.
                 System.Numerics.BigInteger n = new System.Numerics.BigInteger(Math.Floor(nres + 0.5));
                 if (n < 0) throw new CanNotMltNegStringException(this, n);
@@ -202,9 +201,9 @@ namespace ExprParser
                     // discarded.
                     if (double.IsNaN(res))
                     {
-                        return new OptNLiteralExpr(double.NaN) {  };
+                        return new OptNLiteralExpr(double.NaN);
                     }
-                    log.Positive.Add(new OptNLiteralExpr(res) { });
+                    log.Positive.Add(new OptNLiteralExpr(res));
                 }
                 return log;
             }
@@ -239,9 +238,9 @@ namespace ExprParser
             var s = "";
             // An empty Positive list prints as 1, giving for example (1/x).
             if (!Positive.Any())
-                s = $"(1{string.Join("", Negative.Select(a => { var r = ""; r = "/" + a; return r; }))})";
+                s = $"(1{string.Join("", Negative.Select(a => "/" + a))})";
             else
-                s = $"({string.Join("*", Positive)}{string.Join("", Negative.Select(a => { var r = ""; r = "/" + a; return r; }))})";
+                s = $"({string.Join("*", Positive)}{string.Join("", Negative.Select(a => "/" + a))})";
             return s;
         }
 

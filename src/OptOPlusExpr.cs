@@ -163,11 +163,9 @@ namespace ExprParser
 
         public override string ToString()
         {
-            string result = "";
             // Negative parts are shown with a leading minus. For positive a, b and negative c the
             // text is (a+b-c).
-            result = $"({string.Join("+", Positive)}{string.Join("", Negative.Select(a => $"-{a.ToString()}"))})";
-            return result;
+            return $"({string.Join("+", Positive)}{string.Join("", Negative.Select(a => $"-{a.ToString()}"))})";
         }
 
         protected internal OptOPlusExpr() => InitLists();
@@ -199,7 +197,7 @@ namespace ExprParser
 
         protected internal OptExprBase ToLiteralIfConstant(OptExprBase a)
         {
-            return !(a is IOptLiteralExpr) ? a : new OptSLiteralExpr(ObjToStr(a.GetRes())) as OptExprBase;
+            return !(a is IOptLiteralExpr) ? a : new OptSLiteralExpr(ObjToStr(a.GetRes()));
         }
 
         protected internal bool IsNumericExpr(OptExprBase a)

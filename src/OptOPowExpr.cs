@@ -167,9 +167,7 @@ namespace ExprParser
         
         public override string ToString()
         {
-            var result = "";
-            result = $"({Positive.First()}{Positive.Skip(1).Select(e => "^" + e).JoinIntoString("")})";
-            return result;
+            return $"({Positive.First()}{Positive.Skip(1).Select(e => "^" + e).JoinIntoString("")})";
         }
     }
 }

@@ -20,7 +20,6 @@ namespace ExprParser
         /// </summary>
         internal override void Calc()
         {
-            bool bl = double.IsNaN(0.5);
             var s = Base.res;
             // A null count gives an empty string instead of an error.
             var tt = Positive.GetRes();
@@ -32,7 +31,7 @@ namespace ExprParser
                 // The count is rounded half up, by adding 0.5 and taking the floor, so 2.4
                 // repeats twice, 2.5 three times and -1 stays -1.
                 double dres = (double)tt;
-                if (double.IsNaN(dres) || bl || double.IsInfinity(dres)) throw new CannotConvertToIntException(this, dres);
+                if (double.IsNaN(dres) || double.IsInfinity(dres)) throw new CannotConvertToIntException(this, dres);
                 System.Numerics.BigInteger n = new System.Numerics.BigInteger(Math.Floor(dres + 0.5));
                 if (n < 0) throw new CanNotMltNegStringException(this, n);
 
@@ -97,27 +96,27 @@ namespace ExprParser
                     if (i is OptSExprBase b)
                     {
                         // Only one text factor is allowed across the whole flattened product.
-                        if (res.Base is null) res.Base = i as OptSExprBase;
+                        if (res.Base is null) res.Base = b;
                         else throw new CannotMltALotStringsException(this, res.Base, i);
                     }
                     else if (i is OptNExprBase c) pm.Positive.Add(c);
-                    else pm.Positive.Add(AsDefinitelyNumExpr(i, () => throw new CannotMltALotStringsException(null, null, null)) as OptNExprBase);
+                    else pm.Positive.Add(AsDefinitelyNumExpr(i, () => throw new CannotMltALotStringsException(null, null, null)));
                 }
                 foreach (var i in d.GetNegative())
                 {
                     // Text cannot appear as a divisor.
                     if (i is OptSExprBase b) throw new CannotDivStringExprException(this, d.GetPositive(), d.GetNegative());
                     else if (i is OptNExprBase c) pm.Negative.Add(c);
-                    else pm.Negative.Add(AsDefinitelyNumExpr(i, () => throw new CannotDivStringExprException(null, null, null)) as OptNExprBase);
+                    else pm.Negative.Add(AsDefinitelyNumExpr(i, () => throw new CannotDivStringExprException(null, null, null)));
                 }
                 // The factors of a product count are merged into the same numeric product, keeping
                 // their sides.
                 if (Positive is IOptMltExpr e)
                 {
-                    pm.Positive.AddRange(e.GetPositive().Select(a => AsDefinitelyNumExpr(a, () => throw new CannotMltALotStringsException(null, null)) as OptNExprBase));
-                    pm.Negative.AddRange(e.GetNegative().Select(a => AsDefinitelyNumExpr(a, () => throw new CannotDivStringExprException(null, null, null)) as OptNExprBase));
+                    pm.Positive.AddRange(e.GetPositive().Select(a => AsDefinitelyNumExpr(a, () => throw new CannotMltALotStringsException(null, null))));
+                    pm.Negative.AddRange(e.GetNegative().Select(a => AsDefinitelyNumExpr(a, () => throw new CannotDivStringExprException(null, null, null))));
                 }
-                else pm.Positive.Add(AsDefinitelyNumExpr(Positive, () => throw new CannotMltALotStringsException(null, null)) as OptNExprBase);
+                else pm.Positive.Add(AsDefinitelyNumExpr(Positive, () => throw new CannotMltALotStringsException(null, null)));
                 return res;
             }
             else return this;
@@ -131,7 +130,7 @@ namespace ExprParser
             if (Positive is OptSExprBase b) throw new CannotMltALotStringsException(this, Base, Positive);
             // A count known to be numeric is handed to OptSNMltExpr, which gets its own
             // optimization.
-            if (Positive is OptNExprBase c) return new OptSNMltExpr() { Base = Base, Positive = c as OptNExprBase }.Optimize();
+            if (Positive is OptNExprBase c) return new OptSNMltExpr() { Base = Base, Positive = c }.Optimize();
             if (Positive is IOptLiteralExpr)
                 { var n = ObjToNum(Positive.GetRes()); if (n == 0) return new OptSLiteralExpr(""); else if (n == 1) return Base; else return this; }
             return this;
@@ -156,9 +155,7 @@ namespace ExprParser
 
         public override string ToString()
         {
-            var s = "";
-            s = $"({Base}*{Positive})";
-            return s;
+            return $"({Base}*{Positive})";
         }
     }
 }

@@ -74,7 +74,6 @@ namespace ExprParser
         /// </summary>
         public override IOptExpr Openup()
         {
-            var flatten = true;
             this.TransformAllSubExprs(OpenupSub);
             Positive.RemoveAll(IsEmptyLiteral);
             // A single remaining part is turned into a string expression and optimized instead of
@@ -88,10 +87,10 @@ namespace ExprParser
                 merged = new OptSOPlusExpr();
                 foreach (var expr in Positive)
                 {
-                    var plus = (expr as IOptExpr) as IOptPlusExpr;
+                    var plus = expr as IOptPlusExpr;
                     // Only parts that are both string expressions and plus nodes are flattened.
                     // Any other part is kept whole.
-                    if ((expr is OptSExprBase) && flatten && plus != null) merged.Positive.AddRange(plus.GetPositive());
+                    if ((expr is OptSExprBase) && plus != null) merged.Positive.AddRange(plus.GetPositive());
                     else merged.Positive.Add(expr);
                 }
                 return merged;
@@ -188,9 +187,7 @@ namespace ExprParser
 
         public override string ToString()
         {
-            string result = "";
-            result = $"({string.Join("+", Positive)})";
-            return result;
+            return $"({string.Join("+", Positive)})";
         }
 
         protected internal OptSOPlusExpr() => InitPositive();
@@ -202,8 +199,7 @@ namespace ExprParser
 
         protected internal bool IsEmptyLiteral(OptExprBase a)
         {
-            var flatten = true;
-            return a is IOptLiteralExpr && flatten && ObjToStr(a.GetRes()) == "";
+            return a is IOptLiteralExpr && ObjToStr(a.GetRes()) == "";
         }
 
         protected internal bool IsPlusSubExpr(OptExprBase a)

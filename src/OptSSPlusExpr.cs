@@ -66,7 +66,7 @@ namespace ExprParser
                 var re = new OptSSPlusExpr();
                 foreach (var pr in Positive)
                     if (pr is IOptPlusExpr prNN && pr is OptSExprBase)
-                        re.Positive.AddRange(prNN.GetPositive().Select(a => OptExprBase.AsStrExpr(a) as OptSExprBase));
+                        re.Positive.AddRange(prNN.GetPositive().Select(a => OptExprBase.AsStrExpr(a)));
                     else
                         re.Positive.Add(pr);
 
@@ -167,11 +167,8 @@ namespace ExprParser
 
         public override string ToString()
         {
-            var res = "";
-
             // Prints as "(a+b)", with parentheses that mark grouping only.
-            res = string.Format("({0})", string.Join("+", Positive));
-            return res;
+            return string.Format("({0})", string.Join("+", Positive));
         }
     }
 }

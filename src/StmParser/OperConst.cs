@@ -27,8 +27,8 @@ namespace StmParser
 		{
 			Point p;
 			GetCursorPos(&p);
-			ec.SetVar(X, (object)(double)p.X);
-			ec.SetVar(Y, (object)(double)p.Y);
+			ec.SetVar(X, (double)p.X);
+			ec.SetVar(Y, (double)p.Y);
 		}
 	}
 
@@ -81,7 +81,7 @@ namespace StmParser
 		internal void Calc(ExecutingContext ec)
 		{
 			bool ret = (OperGetKey.GetKeyState(KeyCode) & 0x80) == 0x80;
-			ec.SetVar(vname, (object)(ret ? 1.0 : 0.0));
+			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
 		public OperConstGetKey(byte code, string vname)
@@ -121,7 +121,7 @@ namespace StmParser
 		internal void Calc(ExecutingContext ec)
 		{
 			bool ret = (OperGetKeyTrigger.GetKeyState(KeyCode) & 0x01) == 0x01;
-			ec.SetVar(vname, (object)(ret ? 1.0 : 0.0));
+			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
 		public OperConstGetKeyTrigger(byte code, string vname)

@@ -109,7 +109,7 @@ namespace StmParser
 				throw new InvalidKeyCodeException(scr, kk2);
 			// The high bit 0x80 of the GetKeyState result marks the key as currently pressed.
 			bool ret = (GetKeyState(Convert.ToByte(kk2)) & 0x80) == 0x80;
-			ec.SetVar(vname, (object)(ret ? 1.0 : 0.0));
+			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
 		public OperGetKey(StmBlock sb, string[] par)
@@ -186,7 +186,7 @@ namespace StmParser
 			// Bit 0x01 is the toggle state, for example Caps Lock on or off, not whether the key
 			// is held.
 			bool ret = (GetKeyState(Convert.ToByte(kk2)) & 0x01) == 0x01;
-			ec.SetVar(vname, (object)(ret ? 1.0 : 0.0));
+			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
 		public OperGetKeyTrigger(StmBlock sb, string[] par)
