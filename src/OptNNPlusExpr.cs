@@ -149,7 +149,7 @@ namespace ExprParser
             // The first byte matches the text sum node and the second byte (1 here, 2 there) tells
             // the two apart. The Positive count and parts are written, then the Negative count and
             // parts, and the reading constructor reads them in that same order.
-            bw.Write((byte)2);
+            bw.Write((byte)OptExprTypes.OPlusExpr);
             bw.Write((byte)1);
             bw.Write(Positive.Count);
             foreach (var pr in Positive)

@@ -147,7 +147,7 @@ namespace ExprParser
         {
             // The two tag bytes come first and are followed by the part count, then each part. The
             // constructor taking a BinaryReader starts right after the tags.
-            bw.Write((byte)2);
+            bw.Write((byte)OptExprTypes.OPlusExpr);
             bw.Write((byte)2);
             bw.Write(Positive.Count);
             foreach (var pr in Positive)

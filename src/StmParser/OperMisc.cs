@@ -8,8 +8,6 @@ using StmParser.MiscData;
 using NValue;
 using ExprParser;
 
-using NN = System.Numerics.BigInteger;
-
 namespace StmParser
 {
 	/// <summary>
@@ -381,16 +379,15 @@ namespace StmParser
 				throw new InsufficientOperParamCount(sb.scr, 6, par);
 			if (par[2].Length != 1)
 				throw new InvalidCompNameException(sb.scr, par[2]);
-			// Character codes 61, 60 and 62 are '=', '<' and '>'.
-			switch ((int)par[2][0])
+			switch (par[2][0])
 			{
-				case 61:
+				case '=':
 					compr = JumpComparison.equ;
 					break;
-				case 60:
+				case '<':
 					compr = JumpComparison.less;
 					break;
-				case 62:
+				case '>':
 					compr = JumpComparison.more;
 					break;
 				default:
@@ -645,15 +642,15 @@ namespace StmParser
 				throw new InsufficientOperParamCount(sb.scr, 6, par);
 			if (par[2].Length != 1)
 				throw new InvalidCompNameException(sb.scr, par[2]);
-			switch ((int)par[2][0])
+			switch (par[2][0])
 			{
-				case 61:
+				case '=':
 					compr = CallComparison.equ;
 					break;
-				case 60:
+				case '<':
 					compr = CallComparison.less;
 					break;
-				case 62:
+				case '>':
 					compr = CallComparison.more;
 					break;
 				default:
@@ -953,7 +950,7 @@ namespace StmParser
 		{
 			int ll = NumToInt(Milliseconds.res);
 			if (ll < 0)
-				throw new InvalidSleepLengthException(ec.Owner, (NN)ll);
+				throw new InvalidSleepLengthException(ec.Owner, ll);
 			Thread.Sleep(ll);
 		}
 
@@ -978,7 +975,7 @@ namespace StmParser
 			{
 				int ll = NumToInt(Milliseconds.res);
 				if (ll < 0)
-					throw new InvalidSleepLengthException(null, (NN)ll);
+					throw new InvalidSleepLengthException(null, ll);
 				else return new OperConstSleep(ll);
 			}
 			else return this;
