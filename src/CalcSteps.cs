@@ -10,10 +10,10 @@ namespace ExprParser
     /// </summary>
     public class DiffCalcSteps : IEnumerable<Action>
     {
-        public OptOPlusExpr vr;
+        public OptOPlusExpr expr;
 
         public IEnumerator<Action> GetEnumerator()
-            => vr.Positive.Concat(vr.Negative).SelectMany(a => a.GetCalc()).Append(vr.Calc).GetEnumerator();
+            => expr.Positive.Concat(expr.Negative).SelectMany(a => a.GetCalc()).Append(expr.Calc).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -23,9 +23,9 @@ namespace ExprParser
     /// </summary>
     public class SumCalcSteps : IEnumerable<Action>
     {
-        public OptSOPlusExpr wd;
+        public OptSOPlusExpr expr;
 
-        public IEnumerator<Action> GetEnumerator() => wd.Positive.SelectMany(a => a.GetCalc()).Append(wd.Calc).GetEnumerator();
+        public IEnumerator<Action> GetEnumerator() => expr.Positive.SelectMany(a => a.GetCalc()).Append(expr.Calc).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

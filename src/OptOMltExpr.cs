@@ -184,16 +184,16 @@ namespace ExprParser
             {
                 // Literals are folded into one constant, and other operands keep their side. For
                 // example, 2*x*3/4 becomes x*1.5.
-                var log = new OptOMltExpr();
+                var folded = new OptOMltExpr();
                 double res = 1;
                 foreach (var a in Positive)
                     if (a is OptNLiteralExpr aa) res *= aa.res;
                     else if (a is OptNullLiteralExpr) res *= 0;
-                    else log.Positive.Add(a);
+                    else folded.Positive.Add(a);
                 foreach (var a in Negative)
                     if (a is OptNLiteralExpr aa) res /= aa.res;
                     else if (a is OptNullLiteralExpr) res /= 0;
-                    else log.Negative.Add(a);
+                    else folded.Negative.Add(a);
                 // A folded constant of exactly 1 is left out.
                 if (res != 1)
                 {
@@ -203,9 +203,9 @@ namespace ExprParser
                     {
                         return new OptNLiteralExpr(double.NaN);
                     }
-                    log.Positive.Add(new OptNLiteralExpr(res));
+                    folded.Positive.Add(new OptNLiteralExpr(res));
                 }
-                return log;
+                return folded;
             }
         }
 

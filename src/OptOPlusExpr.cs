@@ -136,7 +136,7 @@ namespace ExprParser
         public override IEnumerable<Action> GetCalc()
         {
             var steps = new DiffCalcSteps();
-            steps.vr = this;
+            steps.expr = this;
             return steps;
         }
 

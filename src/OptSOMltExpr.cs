@@ -22,15 +22,15 @@ namespace ExprParser
         {
             var s = Base.res;
             // A null count gives an empty string instead of an error.
-            var tt = Positive.GetRes();
-            if (tt is null) res = "";
+            var count = Positive.GetRes();
+            if (count is null) res = "";
             else
             {
-                if (tt is string)
-                    throw new CannotMltALotStringsException(this, Base, tt);
+                if (count is string)
+                    throw new CannotMltALotStringsException(this, Base, count);
                 // The count is rounded half up, by adding 0.5 and taking the floor, so 2.4
                 // repeats twice, 2.5 three times and -1 stays -1.
-                double dres = (double)tt;
+                double dres = (double)count;
                 if (double.IsNaN(dres) || double.IsInfinity(dres)) throw new CannotConvertToIntException(this, dres);
                 System.Numerics.BigInteger n = new System.Numerics.BigInteger(Math.Floor(dres + 0.5));
                 if (n < 0) throw new CanNotMltNegStringException(this, n);

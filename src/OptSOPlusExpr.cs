@@ -163,7 +163,7 @@ namespace ExprParser
         public override IEnumerable<Action> GetCalc()
         {
             var steps = new SumCalcSteps();
-            steps.wd = this;
+            steps.expr = this;
             return steps;
         }
 

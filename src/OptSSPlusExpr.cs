@@ -107,18 +107,18 @@ namespace ExprParser
                     // "a"+x+"b"+"c" becomes "a"+x+"bc".
                     var re = new OptSSPlusExpr();
                     var ost = new StringBuilder();
-                    var wsl = false;
+                    var pending = false;
                     foreach (var pr in Positive)
                         if (pr is IOptLiteralExpr)
                         {
-                            wsl = true;
+                            pending = true;
                             ost.Append((pr as OptSLiteralExpr).res);
                         }
                         else
                         {
-                            if (wsl)
+                            if (pending)
                             {
-                                wsl = false;
+                                pending = false;
                                 if (ost.Length != 0) re.Positive.Add(new OptSLiteralExpr(ost.ToString()));
                                 ost.Clear();
                             }
@@ -126,7 +126,7 @@ namespace ExprParser
                         }
 
                     // Emits a literal run that is still open at the end of the list.
-                    if (wsl)
+                    if (pending)
                     {
                         if (ost.Length != 0) re.Positive.Add(new OptSLiteralExpr(ost.ToString()));
                         ost.Clear();

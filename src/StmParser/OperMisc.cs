@@ -100,13 +100,13 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			int kk2 = NumToInt(KeyCode.res);
+			int code = NumToInt(KeyCode.res);
 			// Only codes 1 to 254 are accepted; anything outside throws rather than reaching
 			// Convert.ToByte, which would overflow above 255.
-			if (kk2 < 1 || kk2 > 254)
-				throw new InvalidKeyCodeException(scr, kk2);
+			if (code < 1 || code > 254)
+				throw new InvalidKeyCodeException(scr, code);
 			// The high bit 0x80 of the GetKeyState result marks the key as currently pressed.
-			bool ret = (GetKeyState(Convert.ToByte(kk2)) & 0x80) == 0x80;
+			bool ret = (GetKeyState(Convert.ToByte(code)) & 0x80) == 0x80;
 			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
@@ -130,10 +130,10 @@ namespace StmParser
 
 			if (KeyCode is SInputNValue)
 			{
-				int kk2 = NumToInt(KeyCode.res);
-				if (kk2 < 1 || kk2 > 254)
-					throw new InvalidKeyCodeException(scr, kk2);
-				return new OperConstGetKey(Convert.ToByte(kk2), vname);
+				int code = NumToInt(KeyCode.res);
+				if (code < 1 || code > 254)
+					throw new InvalidKeyCodeException(scr, code);
+				return new OperConstGetKey(Convert.ToByte(code), vname);
 			}
 			else return this;
 		}
@@ -178,12 +178,12 @@ namespace StmParser
 
 		internal void Calc(ExecutingContext ec)
 		{
-			int kk2 = NumToInt(KeyCode.res);
-			if (kk2 < 1 || kk2 > 254)
-				throw new InvalidKeyCodeException(scr, kk2);
+			int code = NumToInt(KeyCode.res);
+			if (code < 1 || code > 254)
+				throw new InvalidKeyCodeException(scr, code);
 			// Bit 0x01 is the toggle state, for example Caps Lock on or off, not whether the key
 			// is held.
-			bool ret = (GetKeyState(Convert.ToByte(kk2)) & 0x01) == 0x01;
+			bool ret = (GetKeyState(Convert.ToByte(code)) & 0x01) == 0x01;
 			ec.SetVar(vname, ret ? 1.0 : 0.0);
 		}
 
@@ -203,10 +203,10 @@ namespace StmParser
 
 			if (KeyCode is SInputNValue)
 			{
-				int kk2 = NumToInt(KeyCode.res);
-				if (kk2 < 1 || kk2 > 254)
-					throw new InvalidKeyCodeException(scr, kk2);
-				return new OperConstGetKeyTrigger(Convert.ToByte(kk2), vname);
+				int code = NumToInt(KeyCode.res);
+				if (code < 1 || code > 254)
+					throw new InvalidKeyCodeException(scr, code);
+				return new OperConstGetKeyTrigger(Convert.ToByte(code), vname);
 			}
 			else return this;
 		}
@@ -877,7 +877,7 @@ namespace StmParser
 			Thread.Sleep(Milliseconds);
 		}
 
-		public OperConstSleep(int l) => this.Milliseconds = l;
+		public OperConstSleep(int milliseconds) => this.Milliseconds = milliseconds;
 
 		protected internal OperConstSleep() { }
 
@@ -914,7 +914,7 @@ namespace StmParser
 			ec.Owner.otp?.Invoke(Text);
 		}
 
-		public OperConstOutput(string otp) => this.Text = otp;
+		public OperConstOutput(string text) => this.Text = text;
 
 		protected internal OperConstOutput() { }
 
@@ -948,10 +948,10 @@ namespace StmParser
 		/// </summary>
 		internal void Calc(ExecutingContext ec)
 		{
-			int ll = NumToInt(Milliseconds.res);
-			if (ll < 0)
-				throw new InvalidSleepLengthException(ec.Owner, ll);
-			Thread.Sleep(ll);
+			int length = NumToInt(Milliseconds.res);
+			if (length < 0)
+				throw new InvalidSleepLengthException(ec.Owner, length);
+			Thread.Sleep(length);
 		}
 
 		public OperSleep(StmBlock sb, string[] par)
@@ -973,10 +973,10 @@ namespace StmParser
 
 			if (Milliseconds is SInputNValue)
 			{
-				int ll = NumToInt(Milliseconds.res);
-				if (ll < 0)
-					throw new InvalidSleepLengthException(null, ll);
-				else return new OperConstSleep(ll);
+				int length = NumToInt(Milliseconds.res);
+				if (length < 0)
+					throw new InvalidSleepLengthException(null, length);
+				else return new OperConstSleep(length);
 			}
 			else return this;
 		}
